@@ -79,6 +79,20 @@ internal class Item
         Node.SetAttribute(name, value);
     }
 
+    public void SetMetadata(string name, string value)
+    {
+        // An existing attribute wins; a nested element is only updated when there is no
+        // attribute, and with neither, an attribute is created.
+        if (Node.HasAttribute(name) || Node.SelectSingleNode("./" + name) == null)
+        {
+            SetAttribute(name, value);
+        }
+        else
+        {
+            ((XmlElement)Node.SelectSingleNode("./" + name)).InnerText = value ?? "";
+        }
+    }
+
     public IEnumerable<Item> GetChildElements() =>
         Node.ChildNodes.OfType<XmlElement>().Select(child => new Item(child));
 

@@ -21,17 +21,5 @@ internal sealed class PackageReference : Item
         return null;
     }
 
-    public void SetPackageVersion(string version)
-    {
-        // An existing attribute wins; a nested Version element is only updated when there is no
-        // attribute, and with neither, an attribute is created.
-        if (Node.HasAttribute("Version") || Node.SelectSingleNode("./Version") == null)
-        {
-            SetAttribute("Version", version);
-        }
-        else
-        {
-            ((XmlElement)Node.SelectSingleNode("./Version")).InnerText = version ?? "";
-        }
-    }
+    public void SetPackageVersion(string version) => SetMetadata("Version", version);
 }

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Text;
-using talnofen.xml;
 using Renci.SshNet;
 using Spectre.Console;
 
@@ -279,7 +278,7 @@ public static class Program
                                 // processedReferences keys on the raw Include string, so two
                                 // different relative paths to the same project are each visited
                                 // once.
-                                Queue<ProjectFile.Item> projectsToProcess = new(projectFile.GetProjectReferences().Cast<ProjectFile.Item>());
+                                Queue<Item> projectsToProcess = new(projectFile.GetProjectReferences().Cast<Item>());
                                 while (projectsToProcess.Count > 0)
                                 {
                                     var item = projectsToProcess.Dequeue();
@@ -392,6 +391,8 @@ public static class Program
                     {
                         packProcess.ErrorDataReceived += (object sender, DataReceivedEventArgs eventArgs) =>
                         {
+                            // Null marks the end of the stream, not output.
+                            if (eventArgs.Data == null) return;
                             // Any stderr output is treated as failure. It cancels the wait, which
                             // kills dotnet pack.
                             cts.Cancel();

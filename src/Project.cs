@@ -5,7 +5,7 @@ namespace talnofen.tools.Publish;
 internal class Project
 {
     public string Path { get; }
-    private XmlDocument Document { get; }
+    public XmlDocument Document { get; }
 
     public List<PropertyGroup> PropertyGroups { get; }
     public List<ItemGroup> ItemGroups { get; }
