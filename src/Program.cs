@@ -594,6 +594,7 @@ public static class Program
                                 task.Increment(chunkSize);
                             });
 
+                            writeStream.Close();
                             sftp.Disconnect();
                             ssh.Disconnect();
                         }
