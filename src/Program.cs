@@ -15,13 +15,16 @@ public static class Program
 
     public static List<Action> RestoreActions { get; set; } = [];
 
-    public static void ReadArgs(string[] args)
+    /// <summary>
+    /// Returns false after printing an error and the usage.
+    /// </summary>
+    public static bool ReadArgs(string[] args)
     {
         if (args.Length < 1)
         {
             ShowError(Exceptions.missing_mode.EscapeMarkup());
             ShowHelp();
-            return;
+            return false;
         }
 
         switch (args[0])
@@ -43,7 +46,7 @@ public static class Program
         {
             ShowError(Exceptions.could_not_parse_mode.EscapeMarkup(), args[0].EscapeMarkup());
             ShowHelp();
-            return;
+            return false;
         }
 
         if (args.Length < 2)
@@ -58,7 +61,7 @@ public static class Program
             }
 
             ShowHelp();
-            return;
+            return false;
         }
 
         // In overwrite mode every argument after the mode is a destination. Increment mode
@@ -72,7 +75,7 @@ public static class Program
             {
                 ShowError(Exceptions.missing_destinations.EscapeMarkup());
                 ShowHelp();
-                return;
+                return false;
             }
 
             Destinations = args[2..];
@@ -98,7 +101,7 @@ public static class Program
             {
                 ShowError(Exceptions.could_not_parse_target.EscapeMarkup(), args[1].EscapeMarkup());
                 ShowHelp();
-                return;
+                return false;
             }
         }
 
@@ -112,6 +115,8 @@ public static class Program
             Destinations = Destinations!.TakeWhile(x => x != firstFlag!).ToArray();
             Verbose = Flags.ContainsKey("--verbose") || Flags.ContainsKey("-v");
         }
+
+        return true;
     }
 
     private static Dictionary<string, string[]> ReadFlags(string[] flags)
@@ -150,9 +155,11 @@ public static class Program
 
     public static async Task Main(string[] args)
     {
-        // ReadArgs only prints errors and returns. Main keeps running after a parse failure with
-        // whatever state was set, so Flags or Destinations may still be null.
-        ReadArgs(args);
+        // A parse failure ends the run before the project file is touched.
+        if (!ReadArgs(args))
+        {
+            return;
+        }
 
         // Ctrl+C runs every registered restore action. Actions are added in order (project file
         // backup first, then temp directory cleanup), and they run in that order.
@@ -423,9 +430,8 @@ public static class Program
                             }
 
                             // Success is detected from dotnet's output line naming a package
-                            // inside outDir. The match is on the lowercased line, so an outDir
-                            // path containing uppercase letters would never match.
-                            if (eventArgs.Data?.ToLower().Contains($"successfully created package '{Path.GetFullPath(outDir)}") ?? false)
+                            // inside outDir. Both sides are lowercased.
+                            if (eventArgs.Data?.ToLower().Contains($"successfully created package '{Path.GetFullPath(outDir).ToLower()}") ?? false)
                             {
                                 AnsiConsole.MarkupLine($"[bold]{eventArgs.Data}[/]");
                                 success = true;
@@ -528,14 +534,13 @@ public static class Program
                                 });
 
                             var task = ctx.AddTask(dest, maxValue: size);
-                            // Each chunk advances the bar by the full chunk size, so the last
-                            // partial chunk can push the count past size. For example, 100000
-                            // bytes in 32768-byte chunks gives 131072 on the bar.
+                            // Each chunk advances the bar by its own length, so the last,
+                            // shorter chunk stops the count at size.
                             const int chunkSize = 1 << 15;
                             await inMemory.Chunk(chunkSize).ForEachAsync(async buffer =>
                             {
                                 await writeStream.WriteAsync(buffer);
-                                task.Increment(chunkSize);
+                                task.Increment(buffer.Length);
                             });
                         }
                         else if (destination is SshDestination sshDestination)
@@ -591,7 +596,7 @@ public static class Program
                             await inMemory.Chunk(chunkSize).ForEachAsync(async buffer =>
                             {
                                 await writeStream.WriteAsync(buffer);
-                                task.Increment(chunkSize);
+                                task.Increment(buffer.Length);
                             });
 
                             writeStream.Close();
@@ -655,7 +660,7 @@ public static class Program
     {
         // Only the exact form X.Y.Z with an optional "-suffix" on the patch part is accepted.
         // Everything after the first '-' in that part is kept as the suffix, so "1.2.3-rc-1" keeps
-        // only "-rc".
+        // "-rc-1".
         var parts = version.Split('.');
         if (parts.Length != 3)
         {
@@ -665,7 +670,7 @@ public static class Program
         var suffix = "";
         if (parts[2].Contains('-'))
         {
-            var sp = parts[2].Split('-');
+            var sp = parts[2].Split('-', 2);
             parts[2] = sp[0];
             suffix = $"-{sp[1]}";
         }

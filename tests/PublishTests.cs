@@ -12,6 +12,8 @@ public class PublishTests
         var output = project.Run("overwrite", "../feed", "../feed2");
 
         Assert.Contains("Completed processing of all destinations.", output);
+        // The project's folder, Demo, has a capital letter.
+        Assert.Contains("Successfully created package", output);
         Assert.Contains("<Version>1.2.3</Version>", project.Text);
         Assert.Equal(File.ReadAllBytes(project.Package("Demo.1.2.3.nupkg")),
             File.ReadAllBytes(Path.Combine(project.Root, "feed2", "Demo.1.2.3.nupkg")));

@@ -37,7 +37,8 @@ internal sealed class TestProject
     public string Package(string file) => Path.Combine(Root, "feed", file);
 
     /// <summary>
-    /// Runs publish with the arguments and returns all it printed.
+    /// Runs publish with the arguments and returns all it printed, with the line breaks that the
+    /// console's 80 columns put in taken out again.
     /// </summary>
     public string Run(params string[] args)
     {
@@ -54,6 +55,6 @@ internal sealed class TestProject
         var error = process.StandardError.ReadToEndAsync();
         var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
-        return output + error.Result;
+        return (output + error.Result).Replace("\n", "");
     }
 }
