@@ -65,8 +65,10 @@ public class PublishTests
     [Fact]
     public void ProjectReferences_ArePrivate_AndTheirPackagesHoistedOnce()
     {
-        var lib = new TestProject(TestProject.Csproj(items: TestProject.NewtonsoftJson), "Lib");
-        var app = new TestProject(TestProject.Csproj(items: @"<ProjectReference Include=""..\Lib\Lib.csproj"" />"), "App", lib.Root);
+        // Lib's reference to Core is relative to Lib's folder, not App's.
+        var core = new TestProject(TestProject.Csproj(items: TestProject.NewtonsoftJson), "libs/Core");
+        new TestProject(TestProject.Csproj(items: @"<ProjectReference Include=""..\Core\Core.csproj"" />"), "libs/Lib", core.Root);
+        var app = new TestProject(TestProject.Csproj(items: @"<ProjectReference Include=""..\libs\Lib\Lib.csproj"" />"), "App", core.Root);
 
         app.Run("overwrite", "../feed");
         app.Run("overwrite", "../feed");
@@ -78,6 +80,18 @@ public class PublishTests
         Assert.Equal("true", package.Attribute("Transitive")?.Value);
         Assert.Equal("None", package.Attribute("PrivateAssets")?.Value);
         Assert.True(File.Exists(app.Package("App.1.2.3.nupkg")));
+    }
+
+    [Fact]
+    public void AFolderWithoutProjectFile_IsRefused()
+    {
+        var project = new TestProject();
+        File.Delete(project.File);
+
+        var output = project.Run("overwrite", "../feed");
+
+        Assert.Contains(string.Format(Exceptions.project_file_count_incorrect, project.Folder, 0), output);
+        Assert.False(Directory.Exists(Path.Combine(project.Root, "feed")));
     }
 
     [Fact]

@@ -17,7 +17,7 @@ internal sealed class TestProject
     {
         Root = root ?? Directory.CreateTempSubdirectory("publish-").FullName;
         Folder = Directory.CreateDirectory(Path.Combine(Root, name)).FullName;
-        File = Path.Combine(Folder, name + ".csproj");
+        File = Path.Combine(Folder, Path.GetFileName(name) + ".csproj");
         System.IO.File.WriteAllText(File, csproj ?? Csproj());
         System.IO.File.WriteAllText(Path.Combine(Folder, "Class.cs"), "public class Class {}");
     }
