@@ -83,13 +83,13 @@ internal class Item
     {
         // An existing attribute wins; a nested element is only updated when there is no
         // attribute, and with neither, an attribute is created.
-        if (Node.HasAttribute(name) || Node.SelectSingleNode("./" + name) == null)
+        if (Node.HasAttribute(name) || Node.SelectSingleNode($"./*[local-name()='{name}']") == null)
         {
             SetAttribute(name, value);
         }
         else
         {
-            ((XmlElement)Node.SelectSingleNode("./" + name)).InnerText = value ?? "";
+            ((XmlElement)Node.SelectSingleNode($"./*[local-name()='{name}']")).InnerText = value ?? "";
         }
     }
 

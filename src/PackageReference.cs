@@ -15,7 +15,7 @@ internal sealed class PackageReference : Item
             return attr;
 
         // An empty Version attribute also falls through to a nested Version element.
-        if (Node.SelectSingleNode("./Version") is XmlElement v)
+        if (Node.SelectSingleNode("./*[local-name()='Version']") is XmlElement v)
             return v.InnerText;
 
         return null;

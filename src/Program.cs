@@ -280,11 +280,12 @@ public static class Program
                                     projectFile.RemovePackage(item);
                                 }
 
-                                HashSet<string> processedReferences = [];
+                                HashSet<string> processedReferences = [.. projectFile.GetProjectReferences().Select(x => x.Include)];
                                 // This is a breadth-first walk over the project-reference graph.
                                 // processedReferences keys on the raw Include string, so two
                                 // different relative paths to the same project are each visited
-                                // once.
+                                // once. A reference is marked when it is queued, so a project that
+                                // two others reference is queued once.
                                 Queue<Item> projectsToProcess = new(projectFile.GetProjectReferences().Cast<Item>());
                                 while (projectsToProcess.Count > 0)
                                 {
@@ -328,7 +329,7 @@ public static class Program
 
                                     foreach (var x in tempProjectFile.GetProjectReferences())
                                     {
-                                        if (!processedReferences.Contains(x.Include))
+                                        if (processedReferences.Add(x.Include))
                                         {
                                             projectsToProcess.Enqueue(x);
                                         }
@@ -449,6 +450,8 @@ public static class Program
                     catch (TaskCanceledException)
                     {
                         packProcess?.Kill();
+                        // Kill does not wait, and the exit code is read only after the exit.
+                        packProcess?.WaitForExit();
                     }
 
                     processError = errLines.ToString();
@@ -508,8 +511,8 @@ public static class Program
                             ctx.LogMarkupLine($"Starting transfer to destination {dest}");
                         }
 
-                        // Destinations are handled in parallel. An invalid or unsupported
-                        // destination is logged and skipped; it does not abort the others.
+                        // Destinations are handled in parallel. An invalid, unsupported or
+                        // failing destination is logged and skipped; it does not abort the others.
                         var destination = DestinationExtensions.ParseDestination(dest);
                         if (destination == null)
                         {
@@ -519,93 +522,101 @@ public static class Program
 
                         MemoryStream content;
 
-                        if (destination is FileDestination)
+                        try
                         {
-                            content = new MemoryStream();
+                            if (destination is FileDestination)
+                            {
+                                content = new MemoryStream();
 
-                            using var writeStream = new FileStream(
-                                Path.Combine(
-                                   ((FileDestination)destination).AsPath(packageId, version), $"{packageId}.{version}.nupkg"),
-                                new FileStreamOptions()
+                                using var writeStream = new FileStream(
+                                    Path.Combine(
+                                       ((FileDestination)destination).AsPath(packageId, version), $"{packageId}.{version}.nupkg"),
+                                    new FileStreamOptions()
+                                    {
+                                        Access = FileAccess.Write,
+                                        Mode = FileMode.Create,
+                                        Options = FileOptions.Asynchronous,
+                                    });
+
+                                var task = ctx.AddTask(dest, maxValue: size);
+                                // Each chunk advances the bar by its own length, so the last,
+                                // shorter chunk stops the count at size.
+                                const int chunkSize = 1 << 15;
+                                await inMemory.Chunk(chunkSize).ForEachAsync(async buffer =>
                                 {
-                                    Access = FileAccess.Write,
-                                    Mode = FileMode.Create,
-                                    Options = FileOptions.Asynchronous,
+                                    await writeStream.WriteAsync(buffer);
+                                    task.Increment(buffer.Length);
+                                });
+                            }
+                            else if (destination is SshDestination sshDestination)
+                            {
+                                var connection = sshDestination.AsConnectionInfo();
+
+                                if (Flags.TryGetValue("--ssh-keyfile", out var keyfiles))
+                                {
+                                    if (keyfiles.Length != 1)
+                                    {
+                                        ShowError(Exceptions.flag_parameter_length_incorrect.EscapeMarkup(), "--ssh-keyfile", 1, keyfiles.Length);
+                                        return;
+                                    }
+
+                                    if (!File.Exists(keyfiles[0]))
+                                    {
+                                        ShowError(Exceptions.no_such_file.EscapeMarkup(), keyfiles[0]);
+                                        return;
+                                    }
+
+                                    connection.AuthenticationMethods.Add(new Renci.SshNet.PrivateKeyAuthenticationMethod(sshDestination.Username, new PrivateKeyFile(keyfiles[0])));
+                                }
+                                else
+                                {
+                                    if (sshDestination.Password == null)
+                                    {
+                                        ShowError(Exceptions.ssh_and_no_authentication.EscapeMarkup());
+                                        return;
+                                    }
+
+                                    connection.AuthenticationMethods.Add(new Renci.SshNet.PasswordAuthenticationMethod(sshDestination.Username, sshDestination.Password));
+                                }
+
+                                using var ssh = new Renci.SshNet.SshClient(connection);
+                                ssh.Connect();
+
+                                // The remote path is always placed under /home/<user>. Remote is
+                                // appended directly, so it is expected to start with '/'.
+                                var remotePath = "/home/" + sshDestination.Username + sshDestination.Remote;
+                                // Single-quote escaping for POSIX sh: each ' becomes '\'' so the path
+                                // is passed to the shell as one literal argument.
+                                var quotedPath = "'" + remotePath.Replace("'", "'\\''") + "'";
+                                ssh.CreateCommand($"test -d {quotedPath} || mkdir -p {quotedPath}").Execute();
+
+                                using var sftp = new SftpClient(connection);
+                                sftp.Connect();
+
+                                content = new MemoryStream();
+                                using var writeStream = sftp.Open('/' + remotePath[1..] + $"/{packageId}.{version}.nupkg", FileMode.Create, FileAccess.Write);
+
+                                var task = ctx.AddTask(dest, maxValue: size);
+                                const int chunkSize = 1 << 14;
+                                await inMemory.Chunk(chunkSize).ForEachAsync(async buffer =>
+                                {
+                                    await writeStream.WriteAsync(buffer);
+                                    task.Increment(buffer.Length);
                                 });
 
-                            var task = ctx.AddTask(dest, maxValue: size);
-                            // Each chunk advances the bar by its own length, so the last,
-                            // shorter chunk stops the count at size.
-                            const int chunkSize = 1 << 15;
-                            await inMemory.Chunk(chunkSize).ForEachAsync(async buffer =>
-                            {
-                                await writeStream.WriteAsync(buffer);
-                                task.Increment(buffer.Length);
-                            });
-                        }
-                        else if (destination is SshDestination sshDestination)
-                        {
-                            var connection = sshDestination.AsConnectionInfo();
-
-                            if (Flags.TryGetValue("--ssh-keyfile", out var keyfiles))
-                            {
-                                if (keyfiles.Length != 1)
-                                {
-                                    ShowError(Exceptions.flag_parameter_length_incorrect.EscapeMarkup(), "--ssh-keyfile", 1, keyfiles.Length);
-                                    return;
-                                }
-
-                                if (!File.Exists(keyfiles[0]))
-                                {
-                                    ShowError(Exceptions.no_such_file.EscapeMarkup(), keyfiles[0]);
-                                    return;
-                                }
-
-                                connection.AuthenticationMethods.Add(new Renci.SshNet.PrivateKeyAuthenticationMethod(sshDestination.Username, new PrivateKeyFile(keyfiles[0])));
+                                writeStream.Close();
+                                sftp.Disconnect();
+                                ssh.Disconnect();
                             }
                             else
                             {
-                                if (sshDestination.Password == null)
-                                {
-                                    ShowError(Exceptions.ssh_and_no_authentication.EscapeMarkup());
-                                    return;
-                                }
-
-                                connection.AuthenticationMethods.Add(new Renci.SshNet.PasswordAuthenticationMethod(sshDestination.Username, sshDestination.Password));
+                                ctx.LogMarkupLine(Exceptions.destination_type_not_supported, dest.EscapeMarkup());
+                                return;
                             }
-
-                            var ssh = new Renci.SshNet.SshClient(connection);
-                            ssh.Connect();
-
-                            // The remote path is always placed under /home/<user>. Remote is
-                            // appended directly, so it is expected to start with '/'.
-                            var remotePath = "/home/" + sshDestination.Username + sshDestination.Remote;
-                            // Single-quote escaping for POSIX sh: each ' becomes '\'' so the path
-                            // is passed to the shell as one literal argument.
-                            var quotedPath = "'" + remotePath.Replace("'", "'\\''") + "'";
-                            ssh.CreateCommand($"test -d {quotedPath} || mkdir -p {quotedPath}").Execute();
-
-                            var sftp = new SftpClient(connection);
-                            sftp.Connect();
-
-                            content = new MemoryStream();
-                            using var writeStream = sftp.Open('/' + remotePath[1..] + $"/{packageId}.{version}.nupkg", FileMode.Create, FileAccess.Write);
-
-                            var task = ctx.AddTask(dest, maxValue: size);
-                            const int chunkSize = 1 << 14;
-                            await inMemory.Chunk(chunkSize).ForEachAsync(async buffer =>
-                            {
-                                await writeStream.WriteAsync(buffer);
-                                task.Increment(buffer.Length);
-                            });
-
-                            writeStream.Close();
-                            sftp.Disconnect();
-                            ssh.Disconnect();
                         }
-                        else
+                        catch (Exception ex)
                         {
-                            ctx.LogMarkupLine(Exceptions.destination_type_not_supported, dest.EscapeMarkup());
+                            ctx.LogMarkupLine(Exceptions.generic_error, $"{dest}: {ex.Message}".EscapeMarkup());
                             return;
                         }
 

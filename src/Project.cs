@@ -16,13 +16,14 @@ internal class Project
         Document = doc;
 
         // Only direct children of the root are read, so groups nested inside other elements are
-        // not listed.
-        PropertyGroups = doc.DocumentElement.SelectNodes("./PropertyGroup")
+        // not listed. Names are matched by local name, so a root that declares a default
+        // namespace is read too.
+        PropertyGroups = doc.DocumentElement.SelectNodes("./*[local-name()='PropertyGroup']")
             .OfType<XmlElement>()
             .Select(e => new PropertyGroup(e))
             .ToList();
 
-        ItemGroups = doc.DocumentElement.SelectNodes("./ItemGroup")
+        ItemGroups = doc.DocumentElement.SelectNodes("./*[local-name()='ItemGroup']")
             .OfType<XmlElement>()
             .Select(e => new ItemGroup(e))
             .ToList();

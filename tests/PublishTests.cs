@@ -34,6 +34,16 @@ public class PublishTests
 
         Assert.Contains("Parameter 0 of flag --delta must be of type Int32, but was 'x'.", output);
         Assert.Equal(before, File.ReadAllBytes(project.File));
+
+        // A root that declares MSBuild's namespace is read the same.
+        var declared = new TestProject(TestProject.Csproj(items: TestProject.NewtonsoftJson)
+            .Replace("Sdk\">", "Sdk\" xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\">"));
+
+        declared.Run("increment", "minor", "../feed");
+
+        Assert.Contains("<Version>1.3.0</Version>", declared.Text);
+        Assert.Contains("PrivateAssets=\"All\"", declared.Text);
+        Assert.True(File.Exists(declared.Package("Demo.1.3.0.nupkg")));
     }
 
     [Fact]

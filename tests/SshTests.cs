@@ -39,7 +39,7 @@ public class SshTests
     }
 
     [Fact]
-    public void NoPasswordOrMissingKeyFile_WritesNothing_AndRestoresTheProjectFile()
+    public void AFailingServer_IsSkipped_AndTheProjectFileRestoredOnlyWhenNothingGotThePackage()
     {
         var project = new TestProject();
         var before = File.ReadAllBytes(project.File);
@@ -52,6 +52,13 @@ public class SshTests
         Assert.Contains(string.Format(Exceptions.no_such_file, "missing_key"), noKey);
         Assert.False(Directory.Exists(Remote(path)));
         Assert.Equal(before, File.ReadAllBytes(project.File));
+
+        // A server that can't be reached is skipped; the folder still gets the package, and the
+        // new version stays.
+        project.Run("increment", "patch", "ssh://me:secret@127.0.0.1:1/feed", "../feed");
+
+        Assert.True(File.Exists(project.Package("Demo.1.2.4.nupkg")));
+        Assert.Contains("<Version>1.2.4</Version>", project.Text);
     }
 
     [Fact]
