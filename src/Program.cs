@@ -290,7 +290,6 @@ public static class Program
                                 while (projectsToProcess.Count > 0)
                                 {
                                     var item = projectsToProcess.Dequeue();
-                                    processedReferences.Add(item.Include);
 
                                     if (Verbose)
                                     {
