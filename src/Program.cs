@@ -519,14 +519,10 @@ public static class Program
                             return;
                         }
 
-                        MemoryStream content;
-
                         try
                         {
                             if (destination is FileDestination)
                             {
-                                content = new MemoryStream();
-
                                 using var writeStream = new FileStream(
                                     Path.Combine(
                                        ((FileDestination)destination).AsPath(packageId, version), $"{packageId}.{version}.nupkg"),
@@ -592,7 +588,6 @@ public static class Program
                                 using var sftp = new SftpClient(connection);
                                 sftp.Connect();
 
-                                content = new MemoryStream();
                                 using var writeStream = sftp.Open('/' + remotePath[1..] + $"/{packageId}.{version}.nupkg", FileMode.Create, FileAccess.Write);
 
                                 var task = ctx.AddTask(dest, maxValue: size);
