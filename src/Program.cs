@@ -111,8 +111,8 @@ public static class Program
         var firstFlag = Destinations.FirstOrDefault(x => x.StartsWith('-'));
         if (firstFlag != null)
         {
-            Flags = ReadFlags(Destinations!.SkipWhile(x => x != firstFlag).ToArray());
-            Destinations = Destinations!.TakeWhile(x => x != firstFlag!).ToArray();
+            Flags = ReadFlags(Destinations.SkipWhile(x => x != firstFlag).ToArray());
+            Destinations = Destinations.TakeWhile(x => x != firstFlag).ToArray();
             Verbose = Flags.ContainsKey("--verbose") || Flags.ContainsKey("-v");
         }
 
@@ -286,7 +286,7 @@ public static class Program
                                 // different relative paths to the same project are each visited
                                 // once. A reference is marked when it is queued, so a project that
                                 // two others reference is queued once.
-                                Queue<Item> projectsToProcess = new(projectFile.GetProjectReferences().Cast<Item>());
+                                Queue<Item> projectsToProcess = new(projectFile.GetProjectReferences());
                                 while (projectsToProcess.Count > 0)
                                 {
                                     var item = projectsToProcess.Dequeue();
@@ -521,11 +521,11 @@ public static class Program
 
                         try
                         {
-                            if (destination is FileDestination)
+                            if (destination is FileDestination fileDestination)
                             {
                                 using var writeStream = new FileStream(
                                     Path.Combine(
-                                       ((FileDestination)destination).AsPath(packageId, version), $"{packageId}.{version}.nupkg"),
+                                       fileDestination.AsPath(packageId, version), $"{packageId}.{version}.nupkg"),
                                     new FileStreamOptions()
                                     {
                                         Access = FileAccess.Write,
@@ -561,7 +561,7 @@ public static class Program
                                         return;
                                     }
 
-                                    connection.AuthenticationMethods.Add(new Renci.SshNet.PrivateKeyAuthenticationMethod(sshDestination.Username, new PrivateKeyFile(keyfiles[0])));
+                                    connection.AuthenticationMethods.Add(new PrivateKeyAuthenticationMethod(sshDestination.Username, new PrivateKeyFile(keyfiles[0])));
                                 }
                                 else
                                 {
@@ -571,10 +571,10 @@ public static class Program
                                         return;
                                     }
 
-                                    connection.AuthenticationMethods.Add(new Renci.SshNet.PasswordAuthenticationMethod(sshDestination.Username, sshDestination.Password));
+                                    connection.AuthenticationMethods.Add(new PasswordAuthenticationMethod(sshDestination.Username, sshDestination.Password));
                                 }
 
-                                using var ssh = new Renci.SshNet.SshClient(connection);
+                                using var ssh = new SshClient(connection);
                                 ssh.Connect();
 
                                 // The remote path is always placed under /home/<user>. Remote is
