@@ -403,7 +403,7 @@ public static class Program
                             // Any stderr output is treated as failure. It cancels the wait, which
                             // kills dotnet pack.
                             cts.Cancel();
-                            if (Verbose && eventArgs.Data != null)
+                            if (Verbose)
                             {
                                 AnsiConsole.WriteLine(eventArgs.Data);
                             }
@@ -588,7 +588,7 @@ public static class Program
                                 using var sftp = new SftpClient(connection);
                                 sftp.Connect();
 
-                                using var writeStream = sftp.Open('/' + remotePath[1..] + $"/{packageId}.{version}.nupkg", FileMode.Create, FileAccess.Write);
+                                using var writeStream = sftp.Open(remotePath + $"/{packageId}.{version}.nupkg", FileMode.Create, FileAccess.Write);
 
                                 var task = ctx.AddTask(dest, maxValue: size);
                                 const int chunkSize = 1 << 14;
