@@ -299,14 +299,14 @@ public static class Program
                                     projectFile.SetPrivateAssets(item, PrivateAssetsValue.All);
                                     var projectPath = projectFile.GetAbsoluteIncludePath(item);
 
-                                    if (!ProjectFile.TryLoad(projectPath, out var tempProjectFile, out var loadErrorMessage))
+                                    if (!ProjectFile.TryLoad(projectPath, out var referencedProjectFile, out var loadErrorMessage))
                                     {
                                         ShowError(loadErrorMessage.EscapeMarkup());
                                         RestoreActions.ForEach(x => x());
                                         return false;
                                     }
 
-                                    foreach (var x in tempProjectFile.GetPackageReferences())
+                                    foreach (var x in referencedProjectFile.GetPackageReferences())
                                     {
                                         if (Verbose)
                                         {
@@ -322,11 +322,11 @@ public static class Program
                                         projectFile.SetPrivateAssets(newPackage, PrivateAssetsValue.None);
 
                                         // This change is made only to the in-memory copy of the
-                                        // referenced project. tempProjectFile is never saved here.
-                                        tempProjectFile.SetPrivateAssets(x, PrivateAssetsValue.All);
+                                        // referenced project, which is never saved here.
+                                        referencedProjectFile.SetPrivateAssets(x, PrivateAssetsValue.All);
                                     }
 
-                                    foreach (var x in tempProjectFile.GetProjectReferences())
+                                    foreach (var x in referencedProjectFile.GetProjectReferences())
                                     {
                                         if (processedReferences.Add(x.Include))
                                         {
@@ -675,9 +675,9 @@ public static class Program
         var suffix = "";
         if (parts[2].Contains('-'))
         {
-            var sp = parts[2].Split('-', 2);
-            parts[2] = sp[0];
-            suffix = $"-{sp[1]}";
+            var patchAndSuffix = parts[2].Split('-', 2);
+            parts[2] = patchAndSuffix[0];
+            suffix = $"-{patchAndSuffix[1]}";
         }
 
         if (parts.Any(x => !int.TryParse(x, out _)))
