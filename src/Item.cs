@@ -83,13 +83,14 @@ internal class Item
     {
         // An existing attribute wins; a nested element is only updated when there is no
         // attribute, and with neither, an attribute is created.
-        if (Node.HasAttribute(name) || Node.SelectSingleNode($"./*[local-name()='{name}']") == null)
+        var element = Node.SelectSingleNode($"./*[local-name()='{name}']") as XmlElement;
+        if (Node.HasAttribute(name) || element == null)
         {
             SetAttribute(name, value);
         }
         else
         {
-            ((XmlElement)Node.SelectSingleNode($"./*[local-name()='{name}']")).InnerText = value ?? "";
+            element.InnerText = value ?? "";
         }
     }
 
