@@ -280,13 +280,14 @@ public static class Program
                                     projectFile.RemovePackage(item);
                                 }
 
-                                HashSet<string> processedReferences = [.. projectFile.GetProjectReferences().Select(x => x.Include)];
+                                var projectReferences = projectFile.GetProjectReferences();
+                                HashSet<string> processedReferences = [.. projectReferences.Select(x => x.Include)];
                                 // This is a breadth-first walk over the project-reference graph.
                                 // processedReferences keys on the raw Include string, so two
                                 // different relative paths to the same project are each visited
                                 // once. A reference is marked when it is queued, so a project that
                                 // two others reference is queued once.
-                                Queue<Item> projectsToProcess = new(projectFile.GetProjectReferences());
+                                Queue<Item> projectsToProcess = new(projectReferences);
                                 while (projectsToProcess.Count > 0)
                                 {
                                     var item = projectsToProcess.Dequeue();
